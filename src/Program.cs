@@ -105,7 +105,7 @@ namespace MySqlExport {
                 _logger.Info($"Zipping sql file (path={zipPath})...");
 
                 ProcessStartInfo info = new ProcessStartInfo();
-                info.FileName = @"C:\Program Files\7-Zip\7z.exe";
+                info.FileName = Environment.GetEnvironmentVariable("SEVENZIP_PATH") ?? @"C:\Program Files\7-Zip\7z.exe";
                 info.Arguments = $"a \"{zipPath}\" \"{sourcePath}\"";
                 info.WindowStyle = ProcessWindowStyle.Hidden;
 
