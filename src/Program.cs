@@ -59,7 +59,7 @@ namespace MySqlExport {
             }
 
             // Zipping runs only after the dump succeeds, and the SQL file is deleted only after
-            // zipping returns. A failure at any step leaves the SQL file in place.
+            // zipping succeeds. A failure at any step leaves the SQL file in place.
             if (!ZipDatabase(sqlPath, zipPassword)) {
                 return ExtiCodeToInt(ExitCode.ZipError);
             }
@@ -114,10 +114,15 @@ namespace MySqlExport {
                     info.Arguments += " " + QuoteArgument($"-p{password}");
                 }
 
-                Process process = Process.Start(info);
-                // Waits for 7-Zip to finish so the SQL file is not deleted while it is still being
-                // read.
-                process.WaitForExit();
+                using (Process process = Process.Start(info)) {
+                    // Waits for 7-Zip to finish so the SQL file is not deleted while it is still being
+                    // read.
+                    process.WaitForExit();
+                    if (process.ExitCode != 0) {
+                        _logger.Error($"Error zipping SQL file! (7-Zip exit code {process.ExitCode})");
+                        return false;
+                    }
+                }
             }
             catch (Exception e) {
                 _logger.Error(e, "Error zipping SQL file!");

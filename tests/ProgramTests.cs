@@ -94,7 +94,12 @@ namespace MySqlExport.Tests {
         }
 
         [Fact]
-        public void MissingSevenZipReturnsThreeAndKeepsSqlFile() {
+        public void ZipErrorReturnsThreeAndKeepsSqlFile() {
+            // 7-Zip starts but fails: a file that is not an archive stands at the zip path.
+            File.WriteAllText(ZipPath, "not a zip");
+            Assert.Equal(3, RunMain(ConnectionString, _sqlPath, "nozippass"));
+            Assert.True(File.Exists(_sqlPath));
+
             Environment.SetEnvironmentVariable("SEVENZIP_PATH", "/nonexistent/7z");
             Assert.Equal(3, RunMain(ConnectionString, _sqlPath, "nozippass"));
             Assert.True(File.Exists(_sqlPath));
