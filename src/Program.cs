@@ -47,7 +47,7 @@ namespace MySqlExport {
 
             if (args.Length < (int)ArgumentIndex.ArgumentCount) {
                 _logger.Error($"Not enough arguments (only {args.Length})");
-                return ExtiCodeToInt(ExitCode.NotEnoughCommandArguments);
+                return ExitCodeToInt(ExitCode.NotEnoughCommandArguments);
             }
 
             string connectionString = args[(int)ArgumentIndex.ConnectionString];
@@ -55,24 +55,24 @@ namespace MySqlExport {
             string zipPassword = args[(int)ArgumentIndex.ZipPassword];
 
             if (!BackupDatabase(connectionString, sqlPath)) {
-                return ExtiCodeToInt(ExitCode.BackupError);
+                return ExitCodeToInt(ExitCode.BackupError);
             }
 
             // Zipping runs only after the dump succeeds, and the SQL file is deleted only after
             // zipping succeeds. A failure at any step leaves the SQL file in place.
             if (!ZipDatabase(sqlPath, zipPassword)) {
-                return ExtiCodeToInt(ExitCode.ZipError);
+                return ExitCodeToInt(ExitCode.ZipError);
             }
 
             if (!DeleteFile(sqlPath)) {
-                return ExtiCodeToInt(ExitCode.DeleteSqlFileError);
+                return ExitCodeToInt(ExitCode.DeleteSqlFileError);
             }
 
             _logger.Info("Backup completed successfully");
-            return ExtiCodeToInt(ExitCode.Success);
+            return ExitCodeToInt(ExitCode.Success);
         }
 
-        private static int ExtiCodeToInt(ExitCode exitCode) {
+        private static int ExitCodeToInt(ExitCode exitCode) {
             _logger.Info($"Exit code: {exitCode} = {(int)exitCode}");
             return (int)exitCode;
         }
