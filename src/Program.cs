@@ -93,7 +93,7 @@ namespace MySqlExport {
                 _logger.Error(e, "Error creating SQL file!");
                 return false;
             }
-            _logger.Info($"SQL file created");
+            _logger.Info("SQL file created");
             return true;
         }
 
@@ -128,7 +128,7 @@ namespace MySqlExport {
                 _logger.Error(e, "Error zipping SQL file!");
                 return false;
             }
-            _logger.Info($"Zipped SQL file");
+            _logger.Info("Zipped SQL file");
             return true;
         }
 
@@ -164,7 +164,7 @@ namespace MySqlExport {
         }
 
         private static bool DeleteFile(string path) {
-            _logger.Info($"Deleting SQL file...");
+            _logger.Info("Deleting SQL file...");
             try {
                 File.Delete(path);
             }
@@ -172,7 +172,7 @@ namespace MySqlExport {
                 _logger.Error(e, "Error deleting SQL file!");
                 return false;
             }
-            _logger.Info($"Deleted SQL file");
+            _logger.Info("Deleted SQL file");
             return true;
         }
     }
